@@ -35,19 +35,42 @@ internal sealed class Host
     static Host() => ManualLogSource.Listeners += (_, e) => current?.Lines.Add(e);
 
     public static string PluginDll => Path.Combine(AppContext.BaseDirectory, "Kazuya.dll");
+    public static string ShippedAssets => Path.Combine(AppContext.BaseDirectory, "assets");
+
+    /// <summary>A new empty folder under this test's own.</summary>
+    public string NewFolder(string name)
+    {
+        var path = Path.Combine(Folder, name);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>Copies the shipped rig and anim into a folder, which makes it an asset folder.</summary>
+    public static void CopyRig(string to)
+    {
+        foreach (var f in new[] { "kazuya.rig", "kazuya.anim" }) File.Copy(Path.Combine(ShippedAssets, f), Path.Combine(to, f), true);
+    }
 
     /// <summary>A fresh world with the plug-in loaded; settings given as Key, value.</summary>
-    public Host(params (string key, object value)[] settings)
+    public Host(params (string key, object value)[] settings) : this(null, settings) { }
+
+    /// <summary>As above, with the AssetFolder line already in the config file when the plug-in loads.</summary>
+    public Host(string assetFolder, params (string key, object value)[] settings)
     {
         ForgetEverything();
         Paths.ConfigPath = Path.Combine(Folder, "config");
+        if (assetFolder != null)
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), $"[General]\nAssetFolder = {assetFolder}\n");
+        }
         ManualLogSource.ToConsole = false;
         current = this;
         UnityEngine.Random.InitState(7);
         Plugin = (Plugin)Chainloader.LoadPlugin(PluginDll).Single();
         foreach (var (key, value) in settings) Set(key, value);
-        // The sounds load over the first frame.
-        Engine.Step();
+        // The sounds load over the first frames, one file a frame.
+        Engine.Run(1f, () => KazSounds.Loaded);
     }
 
     /// <summary>The level loads, and the level spawns Kazuya with the player some metres in front of him.</summary>
@@ -59,6 +82,10 @@ internal sealed class Host
         AI = Kazuya ? Kazuya.GetComponentInChildren<KazuyaAI>(true) : null;
         return this;
     }
+
+    /// <summary>Only a found asset folder is kept; this drops it, as a new game start would.</summary>
+    public static void ForgetAssetFolder() =>
+        typeof(KazAssets).GetField("folder", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 
     public static void Set(string key, object value)
     {
