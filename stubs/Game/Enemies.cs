@@ -346,15 +346,20 @@ public class SemiLaser : MonoBehaviour
         activeTimer -= Time.deltaTime;
         foreach (var hurt in GetComponentsInChildren<HurtCollider>())
             foreach (var p in SemiFunc.PlayerGetList())
-                if (p && !p.isDisabled && !p.deadSet && Near(p.transform.position + Vector3.up * 1f)) hurt.HurtPlayer(p);
+                if (p && !p.isDisabled && !p.deadSet && Touches(p.transform.position)) hurt.HurtPlayer(p);
     }
 
-    // Within 0.8 m of the line.
-    bool Near(Vector3 point)
+    // The line passes within 0.4 m of the player's body, from the feet up to 1.8 m.
+    bool Touches(Vector3 feet)
     {
         var d = endPosition - startPosition;
-        float t = d.sqrMagnitude > 1e-6f ? Mathf.Clamp01(Vector3.Dot(point - startPosition, d) / d.sqrMagnitude) : 0f;
-        return (startPosition + d * t - point).magnitude < 0.8f;
+        for (float h = 0.1f; h <= 1.8f; h += 0.1f)
+        {
+            var point = feet + Vector3.up * h;
+            float t = d.sqrMagnitude > 1e-6f ? Mathf.Clamp01(Vector3.Dot(point - startPosition, d) / d.sqrMagnitude) : 0f;
+            if ((startPosition + d * t - point).magnitude < 0.4f) return true;
+        }
+        return false;
     }
 }
 

@@ -163,7 +163,7 @@ namespace UnityEngine
             return found;
         }
 
-        // The ray's entry into an axis-aligned box; a ray starting inside hits at 0.
+        // The ray's entry into an axis-aligned box; as in Unity, a ray starting inside it does not hit it.
         static bool Slab(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float t, out Vector3 normal)
         {
             float tMin = 0f, tMax = float.PositiveInfinity;
@@ -192,7 +192,8 @@ namespace UnityEngine
                 if (tMin > tMax) return false;
             }
             t = tMin;
-            return true;
+            bool inside = o.x > min.x && o.x < max.x && o.y > min.y && o.y < max.y && o.z > min.z && o.z < max.z;
+            return !inside;
         }
 
         // The top of the highest Default-layer box under a point, not counting the body's own.
