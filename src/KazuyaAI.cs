@@ -536,6 +536,8 @@ namespace Kazuya
             // Runs before any animation has posed the model, so the idle sample sets the head's
             // rest orientation.
             CalibrateFace();
+            // The devil parts start hidden; Animate shows them only from the transform flash.
+            SetDevil(false);
             // The effects helper is only created when there is a model, and later calls use fx?.
             // or test it for null.
             if (model) fx = new KazFx(transform, scale, mixer);
@@ -2082,8 +2084,8 @@ namespace Kazuya
             // Kinds: 1 is a sweep or early demon hit, 2 the launcher, 3 the combo opener, 4 the
             // grab, 6 the demon's final kick.
             var from = Feet();
-            bool sweep = state == State.Sweep;
-            int kind = kindOverride >= 0 ? kindOverride : sweep ? 1 : state == State.Combo ? 3 : state == State.Grab ? 4 : 2;
+            bool sweep = state == State.Sweep, grab = state == State.Grab;
+            int kind = kindOverride >= 0 ? kindOverride : sweep ? 1 : state == State.Combo ? 3 : grab ? 4 : 2;
             // The grab reaches the throw range setting plus 0.3 m, the sweep 2 m and the other
             // attacks 1.8 m, all times scale.
             float reach = state == State.Grab ? (Plugin.ThrowRange.Value + 0.3f) * scale : (sweep ? 2f : 1.8f) * scale;
@@ -2107,10 +2109,10 @@ namespace Kazuya
                 any = true;
                 // The grab takes the first player that qualifies; the other attacks strike
                 // everyone in reach.
-                if (state == State.Grab) break;
+                if (grab) break;
             }
             Plugin.Log.LogInfo("[Kazuya] " + (sweep ? (kind == 6 ? "Spinning Demon final kick" : "Spinning Demon sweep")
-                               : state == State.Combo ? "10 Hit Combo opener" : state == State.Grab ? "Throw grab" : "EWGF")
+                               : state == State.Combo ? "10 Hit Combo opener" : grab ? "Throw grab" : "EWGF")
                                + " active frame: " + (any ? "someone in reach" : "whiff") + ".");
         }
 

@@ -203,6 +203,7 @@ public class EnemyTests
     {
         var host = new Host(ThrowFirst).Start(playerAt: 4f);
         Assert.True(host.RunUntil(() => host.State == State.Throw, 8f));
+        Assert.True(host.Logged("[Kazuya] Throw grab active frame: someone in reach."));
         float thrown = Time.time;
         host.Run(1f);
         var hold = host.AI.handR.position - Vector3.up * 0.4f * host.AI.scale;
