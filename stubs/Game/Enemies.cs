@@ -252,7 +252,6 @@ public class EnemyRigidbody : MonoBehaviour
 
     public void OverrideFollowPosition(float time, float speed, float speedRotation = -1f) { overrideTimer = time; overrideSpeed = speed; }
     public void OverrideFollowPositionGravityDisable(float time) => gravityOffTimer = time;
-    public bool GravityDisabled => gravityOffTimer > 0f;
 
     void FixedUpdate()
     {

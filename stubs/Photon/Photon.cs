@@ -16,8 +16,6 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
-        public bool IsMasterClient => this == Pun.PhotonNetwork.MasterClient;
 
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
         public override string ToString() => $"#{ActorNumber} {NickName}";
@@ -98,7 +96,6 @@ namespace Photon.Pun
         public int ViewID { get => viewId != 0 ? viewId : viewId = nextId++; set => viewId = value; }
         public Player Owner { get => ownerPlayer ?? PhotonNetwork.LocalPlayer; set => ownerPlayer = value; }
         public int OwnerActorNr => Owner.ActorNumber;
-        public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
 
         public void RefreshRpcMonoBehaviourCache() { }
 

@@ -96,8 +96,6 @@ namespace UnityEngine
         public WrapMode wrapMode { get; set; }
         public bool enabled { get; set; }
         public float weight { get; set; }
-        public float length => clip.length;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
     }
 
     public class Animation : Behaviour
@@ -108,7 +106,6 @@ namespace UnityEngine
         [NonSerialized] Dictionary<string, AnimationState> states;
 
         public AnimationCullingType cullingType { get; set; }
-        public bool playAutomatically { get; set; } = true;
 
         Dictionary<string, AnimationState> States
         {

@@ -17,18 +17,10 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float unscaledTime => time;
     }
 
     public class YieldInstruction { }
-
-    public class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
 
     public class AsyncOperation : YieldInstruction
     {
@@ -60,7 +52,6 @@ namespace StandIn
             pending.Clear();
             Scheduler.Clear();
             Time.time = 0f;
-            Time.fixedTime = 0f;
             Time.deltaTime = 0f;
             Time.frameCount = 0;
             Engine.fixedAccumulator = 0f;
@@ -175,15 +166,13 @@ namespace StandIn
         }
     }
 
-    /// <summary>Coroutines: yield null (next frame), WaitForSeconds, an AsyncOperation, a nested routine.</summary>
+    /// <summary>Coroutines: yield null (next frame), an AsyncOperation, a nested routine.</summary>
     internal static class Scheduler
     {
         static readonly List<Coroutine> running = new List<Coroutine>();
-        static readonly Dictionary<Coroutine, float> waitUntil = new Dictionary<Coroutine, float>();
 
         internal static void Add(Coroutine co) => running.Add(co);
-        internal static void Clear() { running.Clear(); waitUntil.Clear(); }
-        internal static void StopAll(MonoBehaviour host) => running.RemoveAll(c => c.host == host);
+        internal static void Clear() => running.Clear();
 
         internal static void Tick()
         {
@@ -191,8 +180,6 @@ namespace StandIn
             {
                 if (!co.host || !co.host.isActiveAndEnabled) { running.Remove(co); continue; }
                 if (co.waitingOn is AsyncOperation op && !op.isDone) continue;
-                if (waitUntil.TryGetValue(co, out var at) && Time.time < at) continue;
-                waitUntil.Remove(co);
                 Advance(co);
                 if (co.done) running.Remove(co);
             }
@@ -210,7 +197,6 @@ namespace StandIn
                 var y = top.Current;
                 if (y is IEnumerator nested) { co.stack.Push(nested); continue; }
                 co.waitingOn = y;
-                if (y is WaitForSeconds w) waitUntil[co] = Time.time + w.seconds;
                 return;
             }
             co.done = true;
@@ -252,7 +238,6 @@ namespace StandIn
             while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6f)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 SendAll("FixedUpdate");
                 foreach (var rb in World.FindAll<Rigidbody>().ToList()) rb.Integrate(Time.fixedDeltaTime);

@@ -60,7 +60,6 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) { if (obj) World.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object obj) { if (obj) obj.keptAcrossScenes = true; }
 
-        public static T FindObjectOfType<T>() where T : Object => World.FindAll<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => World.FindAll<T>().ToArray();
     }
 
@@ -223,11 +222,9 @@ namespace UnityEngine
             if (!co.done) Scheduler.Add(co);
             return co;
         }
-
-        public void StopAllCoroutines() => Scheduler.StopAll(this);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal Transform parentTransform;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
@@ -240,11 +237,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public Transform root => parentTransform == null ? this : parentTransform.root;
 
         public Transform Find(string path)
         {
@@ -287,9 +279,6 @@ namespace UnityEngine
             var v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         static float Div(float a, float b) => Math.Abs(b) < 1e-12f ? 0f : a / b;
 

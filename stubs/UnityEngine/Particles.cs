@@ -79,7 +79,6 @@ namespace UnityEngine
         int count;
 
         public bool isPlaying => playing;
-        public bool isStopped => !playing && count == 0;
         public int particleCount => count;
 
         public void Play(bool withChildren = true) => playing = true;
@@ -88,7 +87,6 @@ namespace UnityEngine
             playing = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) count = 0;
         }
-        public void Clear(bool withChildren = true) => count = 0;
         public void Emit(int n) => count = Math.Min(settings.maxParticles, count + n);
 
         public MainModule main => new MainModule(this);

@@ -50,15 +50,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 centerOfMass { get; set; }
-        public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         /// <summary>Seconds left in which gravity does not pull (a game script may hold it off).</summary>
         [NonSerialized] public float zeroGravityTimer;
@@ -88,7 +85,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Transform transform => collider ? collider.transform : null;
     }
@@ -107,7 +103,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -124,7 +119,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
                                    QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
@@ -156,18 +150,17 @@ namespace UnityEngine
             {
                 if (!box.enabled || box.isTrigger || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 var (min, max) = box.WorldBox();
-                if (Slab(origin, dir, min, max, out float t, out Vector3 normal) && t <= maxDistance)
-                    found.Add(new RaycastHit { collider = box, distance = t, point = origin + dir * t, normal = normal });
+                if (Slab(origin, dir, min, max, out float t) && t <= maxDistance)
+                    found.Add(new RaycastHit { collider = box, distance = t, point = origin + dir * t });
             }
             found.Sort((a, b) => a.distance.CompareTo(b.distance));
             return found;
         }
 
         // The ray's entry into an axis-aligned box; as in Unity, a ray starting inside it does not hit it.
-        static bool Slab(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float t, out Vector3 normal)
+        static bool Slab(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float t)
         {
             float tMin = 0f, tMax = float.PositiveInfinity;
-            normal = Vector3.zero;
             t = 0f;
             for (int axis = 0; axis < 3; axis++)
             {
@@ -181,13 +174,8 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (lo - oa) / da, t2 = (hi - oa) / da;
-                float sign = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); sign = 1f; }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    normal = axis == 0 ? new Vector3(sign, 0, 0) : axis == 1 ? new Vector3(0, sign, 0) : new Vector3(0, 0, sign);
-                }
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                tMin = Math.Max(tMin, t1);
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax) return false;
             }

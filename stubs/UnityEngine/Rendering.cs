@@ -49,7 +49,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "UnityWhite" };
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color GetPixel(int x, int y) => pixels == null ? Color.white : pixels[y * width + x];
         public void Apply() { }
 
         internal void Resize(int w, int h) { width = w; height = h; pixels = null; }
@@ -175,9 +174,7 @@ namespace UnityEngine
 
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public struct BoneWeight
@@ -251,13 +248,12 @@ namespace UnityEngine
             bounds = new Bounds { center = (min + max) * 0.5f, size = max - min };
         }
 
-        public void RecalculateNormals() => normals = Enumerable.Repeat(Vector3.back, verts.Length).ToArray();
+        public void RecalculateNormals() => normals = Enumerable.Repeat(new Vector3(0f, 0f, -1f), verts.Length).ToArray();
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
