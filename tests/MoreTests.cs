@@ -266,7 +266,6 @@ public class MoreTests
     [Fact]
     public void InMultiplayerTheHostSendsItsStatesAndAClientPosesTheSameMove()
     {
-        PhotonNetwork.StandInReset();
         var host = new Host(("ComboChance", 0f), ("ThrowChance", 0f), ("ThrowRange", 0f), ("FootsiesChance", 0f));
         PhotonNetwork.StandInMultiplayer(true);
         host.Start(playerAt: 3f);
@@ -291,6 +290,18 @@ public class MoreTests
         Assert.Equal(State.Ewgf, client.state);
         Assert.Equal(posed.name, client.anim.Current.name);
         Assert.Equal(posed.time, client.anim.Current.time, 2);
+    }
+
+    [Fact]
+    public void WhileTheBeamTracksTheHostSendsItsAim()
+    {
+        var host = new Host(("SpeedScale", 0f), ("TauntChance", 0f));
+        PhotonNetwork.StandInMultiplayer(true);
+        host.Start(playerAt: 12f);
+        Assert.True(host.RunUntil(() => host.Logged("Devil Beam locked."), 12f));
+        var aims = PhotonNetwork.Sent.Where(m => m.Method == "Kazuya_StateRPC" && (int)m.Args[0] == (int)State.Beam).ToList();
+        Assert.True(aims.Count >= 5);
+        Assert.Equal(host.Player.PlayerVisionTarget.VisionTransform.position, (Vector3)aims[^2].Args[2]);
     }
 
     [Fact]
