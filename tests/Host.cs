@@ -115,9 +115,6 @@ internal sealed class Host
     public static void Put(object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
-    /// <summary>Faces Kazuya toward the player and keeps the player standing there.</summary>
-    public void Hold(PlayerAvatar p, Vector3 at) => p.transform.position = at;
-
     // The world is static, and so are the mod's caches, its patch and its settings: all start again.
     static void ForgetEverything()
     {
