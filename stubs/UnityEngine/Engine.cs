@@ -281,7 +281,7 @@ namespace StandIn
             if (original is GameObject go) return CloneTree(go, parent, position, rotation);
             if (original is Component c)
             {
-                var copy = CloneTree(c.gameObject, parent, position, rotation, out var map);
+                CloneTree(c.gameObject, parent, position, rotation, out var map);
                 return (Object)map[c];
             }
             // An asset such as a ScriptableObject: a new instance with its fields copied.
