@@ -15,14 +15,12 @@ public class AssetTests
         var host = new Host();
         Assert.Equal(Path.Combine(Plugin.PluginFolder, "assets"), KazAssets.Folder);
 
-        var quoted = host.NewFolder("mine");
-        Host.CopyRig(quoted);
+        var quoted = Host.RigFolder();
         host = new Host("\"" + quoted + "\"");
         Assert.Equal(quoted, KazAssets.Folder);
 
         host = new Host();
-        var beside = host.NewFolder("plugin");
-        Host.CopyRig(beside);
+        var beside = Host.RigFolder();
         Plugin.PluginFolder = beside;
         Host.ForgetAssetFolder();
         Assert.Equal(beside, KazAssets.Folder);
@@ -49,10 +47,8 @@ public class AssetTests
     [Fact]
     public void TexturesArePngThenJpgCachedAndAMissingOneIsWarnedAboutOnce()
     {
-        var host = new Host();
-        var folder = host.NewFolder("textures");
-        Host.CopyRig(folder);
-        host = new Host(folder);
+        var folder = Host.RigFolder();
+        var host = new Host(folder);
         File.Copy(Path.Combine(Host.ShippedAssets, "kaz_bdu_alb.png"), Path.Combine(folder, "skin.png"));
         // A JPEG whose frame header says 5 x 3.
         var jpg = new byte[32];
@@ -72,9 +68,7 @@ public class AssetTests
     [Fact]
     public void SoundsAreGroupedByNameAndABadFileIsSkipped()
     {
-        var host = new Host();
-        var folder = host.NewFolder("sounds-test");
-        Host.CopyRig(folder);
+        var folder = Host.RigFolder();
         var sounds = Directory.CreateDirectory(Path.Combine(folder, "sounds")).FullName;
         var ogg = Path.Combine(Host.ShippedAssets, "sounds", "step_1.ogg");
         File.Copy(ogg, Path.Combine(sounds, "Punch_1.ogg"));
@@ -82,7 +76,7 @@ public class AssetTests
         File.Copy(ogg, Path.Combine(sounds, "a_b_12.ogg"));
         File.WriteAllText(Path.Combine(sounds, "broken_1.ogg"), "not a sound");
 
-        host = new Host(folder);
+        var host = new Host(folder);
         Assert.True(KazSounds.Loaded);
         Assert.Equal(2, KazSounds.Count("punch"));
         Assert.Equal(1, KazSounds.Count("a_b"));
@@ -99,12 +93,9 @@ public class AssetTests
     [Fact]
     public void WithoutASoundsFolderTheSoundsStayUnloaded()
     {
-        var host = new Host();
-        var folder = host.NewFolder("no-sounds");
-        Host.CopyRig(folder);
-        host = new Host(folder);
+        var host = new Host(Host.RigFolder());
         Assert.False(KazSounds.Loaded);
-        Assert.True(host.Logged("[Kazuya] No sounds folder at " + Path.Combine(folder, "sounds")));
+        Assert.True(host.Logged("[Kazuya] No sounds folder at " + Path.Combine(KazAssets.Folder, "sounds")));
     }
 
     [Fact]

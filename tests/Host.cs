@@ -51,6 +51,15 @@ internal sealed class Host
         foreach (var f in new[] { "kazuya.rig", "kazuya.anim" }) File.Copy(Path.Combine(ShippedAssets, f), Path.Combine(to, f), true);
     }
 
+    /// <summary>A new asset folder holding the shipped rig and anim, made before any plug-in loads.</summary>
+    public static string RigFolder()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "kazuya-tests", Guid.NewGuid().ToString("N"), "assets");
+        Directory.CreateDirectory(path);
+        CopyRig(path);
+        return path;
+    }
+
     /// <summary>A fresh world with the plug-in loaded; settings given as Key, value.</summary>
     public Host(params (string key, object value)[] settings) : this(null, settings) { }
 
