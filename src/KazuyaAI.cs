@@ -663,6 +663,10 @@ namespace Kazuya
             // Entry sounds play once per new state or variant, and the cue clock starts over.
             if (state != soundState || variant != soundVariant)
             {
+                // A catch on this machine turns Grab into Throw on the grab's active frame, before
+                // this runs, so the grab's cue plays here unless its frame was already crossed.
+                if (state == KazuyaAI.State.Throw && soundState == KazuyaAI.State.Grab && soundCt < MoveFor(KazuyaAI.State.Grab).active)
+                { Voice("atk_short"); Sfx("whoosh"); }
                 soundState = state; soundVariant = variant; soundCt = -1f;
                 switch (state)
                 {

@@ -236,6 +236,15 @@ public class MoreTests
         // The spark leads the hit by 0.15 s of the slowed clip.
         Assert.Equal(0.3f, voice.time - spark.time, 1);
         Assert.Contains(AudioLog.Played, p => p.source == "Kazuya hit_p_heavy");
+
+        // A grab that catches on this machine turns into the throw on its active frame, and still
+        // gets the grab's shout and whoosh there, once.
+        host = new Host(("ComboChance", 0f), ("ThrowRange", 2.5f), ("FootsiesChance", 0f)).Start(playerAt: 1.8f);
+        Assert.True(host.RunUntil(() => host.State == State.Throw, 8f));
+        float caught = Time.time;
+        host.Run(0.5f);
+        Assert.Equal(caught, AudioLog.Played.Single(p => p.clip.StartsWith("Kazuya atk_short")).time);
+        Assert.Equal(caught, AudioLog.Played.Single(p => p.clip.StartsWith("Kazuya whoosh")).time);
     }
 
     [Fact]

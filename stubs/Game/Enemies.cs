@@ -325,7 +325,6 @@ public class SemiLaser : MonoBehaviour
     public bool laserEnd = true;
     public Sound soundLaserStart = new Sound(), soundLaserLoop = new Sound(), soundLaserEnd = new Sound();
     public Vector3 startPosition, endPosition;
-    public bool isHitting;
     float activeTimer;
 
     public bool IsActive => activeTimer > 0f;
@@ -334,7 +333,6 @@ public class SemiLaser : MonoBehaviour
     {
         startPosition = start;
         endPosition = end;
-        isHitting = hitting;
         laserEnd = false;
         activeTimer = duration > 0f ? duration : 0.05f;
     }

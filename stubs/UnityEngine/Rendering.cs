@@ -316,7 +316,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
 
         public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
     }
 
     public class Light : Behaviour
