@@ -688,7 +688,8 @@ internal class KazFx
         // Follows from every frame, so a sound still fading after the shot still comes from the
         // shooter.
         beamAudio.transform.position = from;
-        if (firing && !beamAudio.isPlaying)
+        // A sound still fading from the last shot starts again from the top at full volume.
+        if (firing && (!beamAudio.isPlaying || beamAudio.volume < 1))
         {
             // The beam's sound, from the start of the shot.
             var clip = KazSounds.Get("beam", 0);

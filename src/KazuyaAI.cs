@@ -2405,9 +2405,9 @@ namespace Kazuya
             if (p == target) chaseSince = Time.time;
             if (kind == 3) { ComboStart(p); return; }       // the lock decides the launch and own damage
             if (kind == 4) { ThrowStart(p); return; }       // the throw does its own damage
-            // The final kick and the early demon hits share the sweep damage setting; the launcher
-            // uses its own.
-            int dmg = kind == 6 ? DemonHitDamage(true) : kind == 1 ? DemonHitDamage(false) : Plugin.EwgfDamage.Value;
+            // The final kick and the early demon hits share the sweep damage setting, which a single
+            // HellSweep strike deals whole; the launcher uses its own.
+            int dmg = kind == 6 ? DemonHitDamage(true) : kind == 1 ? (HasDemon ? DemonHitDamage(false) : Plugin.SweepDamage.Value) : Plugin.EwgfDamage.Value;
             Plugin.Log.LogInfo($"[Kazuya] {(kind == 6 ? "Spinning Demon final kick" : kind == 1 ? "Spinning Demon sweep" : "EWGF")} hit {p.playerName} for {dmg}.");
             p.playerHealth.HurtOther(dmg, Vector3.zero, false, SemiFunc.EnemyGetIndex(enemy), false);
             // Launching hits make him taunt after recovering.

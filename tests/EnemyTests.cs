@@ -147,6 +147,13 @@ public class EnemyTests
         Assert.Equal(new[] { 5, 5, 10 }, host.Player.playerHealth.hurts.Select(h => h.damage));
         // Only the final kick knocks them over.
         Assert.Single(host.Player.tumble.forces);
+
+        // A rig without SpinningDemon sweeps once, with HellSweep, for the whole setting.
+        host = UnderATable(("SweepDamage", 20));
+        host.AI.rig.Clips.Remove("SpinningDemon");
+        Assert.True(host.RunUntil(() => host.State == State.Sweep, 10f));
+        Assert.True(host.RunUntil(() => host.State == State.Recover, 4f));
+        Assert.Equal(new[] { 20 }, host.Player.playerHealth.hurts.Select(h => h.damage));
     }
 
     [Fact]

@@ -270,6 +270,18 @@ public class MoreTests
         Assert.False(host.Kazuya.GetComponentsInChildren<LineRenderer>(true).Single(l => l.name == "Beam Core").enabled);
         Assert.False(host.Kazuya.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Beam Scorch").gameObject.activeSelf);
         Assert.False(Glow("Beam Impact Light").enabled);
+
+        // A shot fired while the last one's sound fades starts the sound again at full volume.
+        var fx = Host.Get<KazFx>(host.AI, "fx");
+        var sound = host.Kazuya.GetComponentsInChildren<AudioSource>(true).Single(a => a.name == "Beam Audio");
+        var at = host.AI.transform.position;
+        fx.Beam(true, 0f, true, at, at + Vector3.forward, false, at, false);
+        host.Run(0.1f);
+        Assert.InRange(sound.volume, 0.1f, 0.9f);
+        int plays = AudioLog.Played.Count(p => p.source == "Beam Audio");
+        fx.Beam(true, 0f, true, at, at + Vector3.forward, false, at, false);
+        Assert.Equal(1f, sound.volume);
+        Assert.Equal(plays + 1, AudioLog.Played.Count(p => p.source == "Beam Audio"));
     }
 
     [Fact]
