@@ -41,8 +41,8 @@ internal static class KazBuilder
         GameObject beamerPrefab = beamerSetup ? PrefabOf(beamerSetup) : null;
         SemiLaser beamerLaser = beamerPrefab ? beamerPrefab.GetComponentInChildren<EnemyBeamer>(true)?.laser : null;
 
-        byte[] riggy = KazAssets.Read("kazuya.rig");
-        byte[] animy = KazAssets.Read("kazuya.anim");
+        byte[] rigBytes = KazAssets.Read("kazuya.rig");
+        byte[] animBytes = KazAssets.Read("kazuya.anim");
 
         // The holder is inactive, so the copies made under it stay inactive and their scripts do
         // not wake. It also survives scene loads and stays hidden from the hierarchy.
@@ -120,13 +120,13 @@ internal static class KazBuilder
             if (eventField.FieldType == typeof(UnityEvent))
                 eventField.SetValue(erb, new UnityEvent());
 
-        RigKazuya.Result res = RigKazuya.Load(riggy, animy, "Kazuya Model");
+        RigKazuya.Result res = RigKazuya.Load(rigBytes, animBytes, "Kazuya Model");
         GameObject model = res.Root;
 
         // His model takes the layer of the enemy body.
         int bodyLayer = erb.gameObject.layer;
-        foreach (Transform marker in model.GetComponentsInChildren<Transform>(true))
-            marker.gameObject.layer = bodyLayer;
+        foreach (Transform child in model.GetComponentsInChildren<Transform>(true))
+            child.gameObject.layer = bodyLayer;
 
         Transform Bone(string n) // a named bone, or none
         {
@@ -154,13 +154,13 @@ internal static class KazBuilder
         Transform[] contacts = Contacts.Select(Bone).Where(t => t).ToArray();
         // The height comes from the head-top bone, else the head plus 0.12, else 1.75, in unscaled
         // model space.
-        float soleY = (headTop ? model.transform.InverseTransformPoint(headTop.position).y
-            : head ? model.transform.InverseTransformPoint(head.position).y + 0.12f : 1.75f);
+        float topY = headTop ? model.transform.InverseTransformPoint(headTop.position).y
+            : head ? model.transform.InverseTransformPoint(head.position).y + 0.12f : 1.75f;
         float lowest = contacts.Length != 0 ? contacts.Min(t => model.transform.InverseTransformPoint(t.position).y) : 0f;
 
         // For example, Height 2.0 with a head top at 1.6 gives scale 1.25. The 0.5 floor caps the
         // scale at Height / 0.5.
-        float scale = Plugin.Height.Value / Mathf.Max(0.5f, soleY);
+        float scale = Plugin.Height.Value / Mathf.Max(0.5f, topY);
         model.transform.SetParent(erb.transform, false);
         model.transform.localScale = Vector3.one * scale;
         model.transform.localRotation = Quaternion.identity;
