@@ -586,11 +586,11 @@ internal class KazFx
     public void Beam(bool active, float charging, bool firing, Vector3 from, Vector3 to, bool hitSomething, Vector3 scorchAt, bool scorchOk)
     {
         // True while active and either charging or firing.
-        var charging01 = active && (charging > 0 || firing);
+        var showCharge = active && (charging > 0 || firing);
 
         // Charge, at the chest.
         charge.transform.position = from;
-        if (charging01)
+        if (showCharge)
         {
             var swell = firing ? 1.3f : Mathf.Lerp(0.3f, 1f, charging);
             // Overrides the sizes set in BuildBeam on every frame of the charge. At charging 0.5,

@@ -567,7 +567,7 @@ namespace Kazuya
             // Renderers are forced off, lights cull every layer and cast no shadows, and child
             // audio sources are muted.
             foreach (var r in laser.GetComponentsInChildren<Renderer>(true)) r.forceRenderingOff = true;
-            foreach (var l in laser.GetComponentsInChildren<Light>(true)) { l.cullingMask = 0; l.shadows = UnityEngine.LightShadows.None; }
+            foreach (var l in laser.GetComponentsInChildren<Light>(true)) { l.cullingMask = 0; l.shadows = LightShadows.None; }
             foreach (var s in laser.GetComponentsInChildren<AudioSource>(true)) { s.mute = true; s.playOnAwake = false; }
             // Reflection empties the clip list of every Sound field on SemiLaser, so its own sound
             // calls have nothing to play.
@@ -649,7 +649,7 @@ namespace Kazuya
         /// true; the next frame starts from 0.28 and gives false.
         /// </summary>
         bool Passed(float t, float ct) { return soundCt < t && ct >= t; }
-        KazuyaAI.State soundState = (KazuyaAI.State)(-1);
+        State soundState = (State)(-1);
         int soundVariant;
         Vector3 stepFrom;
         float stepDist;
@@ -665,19 +665,19 @@ namespace Kazuya
             {
                 // A catch on this machine turns Grab into Throw on the grab's active frame, before
                 // this runs, so the grab's cue plays here unless its frame was already crossed.
-                if (state == KazuyaAI.State.Throw && soundState == KazuyaAI.State.Grab && soundCt < MoveFor(KazuyaAI.State.Grab).active)
+                if (state == State.Throw && soundState == State.Grab && soundCt < MoveFor(State.Grab).active)
                 { Voice("atk_short"); Sfx("whoosh"); }
                 soundState = state; soundVariant = variant; soundCt = -1f;
                 switch (state)
                 {
-                    case KazuyaAI.State.Transform: Voice("atk_big", 0); break;
+                    case State.Transform: Voice("atk_big", 0); break;
                     // The voice index is the variant's upper bits, the same random number the host
                     // logged as the line.
-                    case KazuyaAI.State.Taunt: Voice("taunt", variant >> 2); break;
-                    case KazuyaAI.State.Stun: Voice("hurt_big"); Sfx("bodyfall"); break;
+                    case State.Taunt: Voice("taunt", variant >> 2); break;
+                    case State.Stun: Voice("hurt_big"); Sfx("bodyfall"); break;
                     // Each footsies move begins with one step sound, since the step-by-distance
                     // logic below skips timeline states.
-                    case KazuyaAI.State.Footsies: Footstep(0.8f); break;
+                    case State.Footsies: Footstep(0.8f); break;
                 }
             }
             var m = MoveFor(state);
@@ -688,36 +688,36 @@ namespace Kazuya
                 float ct = m.ClipTime(Elapsed);
                 switch (state)
                 {
-                    case KazuyaAI.State.Sweep:
-                    case KazuyaAI.State.Grab:
+                    case State.Sweep:
+                    case State.Grab:
                         if (Passed(m.active, ct)) { Voice("atk_short"); Sfx("whoosh"); }
                         break;
-                    case KazuyaAI.State.Ewgf:
+                    case State.Ewgf:
                         // The spark leads the hit by 0.15 s of clip time, and the voice comes on
                         // the hit itself.
                         if (Passed(m.active - 0.15f, ct)) Sfx("spk_l");
                         if (Passed(m.active, ct)) Voice("atk_long");
                         break;
-                    case KazuyaAI.State.Beam:
+                    case State.Beam:
                         if (Passed(m.active, ct)) { Voice("atk_big", 1); Sfx("spk_m"); }
                         break;
-                    case KazuyaAI.State.Transform:
+                    case State.Transform:
                         if (Passed(TransformFlash, ct)) Sfx("spk_s");
                         break;
-                    case KazuyaAI.State.Revert:
+                    case State.Revert:
                         if (Passed(RevertFlash, ct)) Sfx("spk_s");
                         break;
-                    case KazuyaAI.State.Taunt:
+                    case State.Taunt:
                         // Only the first taunt clip (kind 0) gets the spark, at the RevertFlash
                         // clip time.
                         if ((variant & 3) == 0 && Passed(RevertFlash, ct)) Sfx("spk_s");
                         break;
-                    case KazuyaAI.State.Throw:
+                    case State.Throw:
                         if (Passed(1.25f, ct)) Voice("atk_long");
                         if (Passed(0.76666665f, ct)) Sfx("wind_lt");
                         if (Passed(ThrowSlamTime, ct)) { Sfx("bone"); Sfx("bodyfall"); }
                         break;
-                    case KazuyaAI.State.Combo:
+                    case State.Combo:
                         // The combo row is clamped to 0 or 1 before indexing the frame and sound
                         // tables.
                         int combo = Mathf.Clamp(variant, 0, 1), n = ComboHitFrames[combo].Length;
@@ -735,8 +735,8 @@ namespace Kazuya
             }
 
             // Floor steps by distance walked
-            bool walking = m == null && state != KazuyaAI.State.Stun && state != KazuyaAI.State.Getup
-                           && state != KazuyaAI.State.Spawn && state != KazuyaAI.State.Despawn;
+            bool walking = m == null && state != State.Stun && state != State.Getup
+                           && state != State.Spawn && state != State.Despawn;
             // Steps are counted only outside timeline moves and knockdown, spawn and despawn, and
             // only horizontal movement of the model counts.
             var pos = model ? model.position : transform.position; pos.y = 0f;
@@ -939,7 +939,7 @@ namespace Kazuya
                 // BeamSweepFrom to BeamSweepTo.
                 beamMove = new Move { steps = new[] { S("DevilBeam00") },
                     active = BeamSweepFrom, stretch = BeamSweepTo - BeamSweepFrom,
-                    slow = Mathf.Clamp(Plugin.StartupSlowdown.Value, 0.2f, 1f),
+                    slow = windup,
                     hold = Plugin.BeamSeconds.Value };
                 tauntMoves = new Move[TauntClips.Length + 1];
                 for (int k = 0; k < TauntClips.Length; k++)
@@ -957,7 +957,7 @@ namespace Kazuya
                 back.start = 0f; back.length = Mathf.Min(1.5833334f, back.length); back.reverse = true;
                 // Active sits at the very end, so the hold of 1 s freezes on clip time 0 before
                 // Duration ends.
-                tauntMoves[3] = new Move { steps = new[] { back }, active = back.length, hold = 1f };
+                tauntMoves[GiveUpTaunt] = new Move { steps = new[] { back }, active = back.length, hold = 1f };
                 // A short wind-up before the grab's active frame, slowed like the other attacks.
                 grabMove = new Move { steps = new[] { S("ThrowGrab") }, active = 0.2f, slow = windup };
                 throwMove = new Move { steps = new[] { S("ThrowR", 0f) } };
@@ -981,7 +981,7 @@ namespace Kazuya
                                         active = 0.18333334f, slow = windup };
                 // Each combo's active frame is its first hit, and the plugin's combo travel
                 // setting scales its root motion.
-                for (int k = 0; k < 2; k++)
+                for (int k = 0; k < ComboClips.Length; k++)
                     comboMoves[k] = new Move { steps = new[] { S(ComboClips[k], Plugin.ComboTravel.Value) },
                                                active = HitTime(k, 0), slow = windup };
             }
@@ -1031,9 +1031,8 @@ namespace Kazuya
             if (!SemiFunc.IsMasterClientOrSingleplayer() || enemy.CurrentState == EnemyState.Despawn) return;
             var p = enemy.Vision ? enemy.Vision.onVisionTriggeredPlayer : null;
             if (!Noticeable(p) || Ignoring(p)) return;
-            var s = state;
             // In the passive states seeing someone starts a chase at once.
-            if (s == State.Idle || s == State.Roam || s == State.Investigate || s == State.Leave)
+            if (state == State.Idle || state == State.Roam || state == State.Investigate || state == State.Leave)
             {
                 target = p; Saw(p);
                 Plugin.Log.LogInfo($"[Kazuya] Spotted {p.playerName}.");
@@ -1872,7 +1871,7 @@ namespace Kazuya
         /// <summary>
         /// The low two bits give the clip name; 3 is the back-turn.
         /// </summary>
-        string TauntName => (variant & 3) == 3 ? "BackTurn" : TauntClips[Mathf.Clamp(variant & 3, 0, TauntClips.Length - 1)];
+        string TauntName => (variant & 3) == GiveUpTaunt ? "BackTurn" : TauntClips[Mathf.Clamp(variant & 3, 0, TauntClips.Length - 1)];
 
         /// <summary>
         /// The give-up kind 3 plus a random line from 0 to 63.
@@ -2679,11 +2678,10 @@ namespace Kazuya
                 locoMoving = moving;
                 locoHoldUntil = Time.time + 0.35f;
             }
-            bool walking = locoMoving;
             float walkAt = ClipSpeed("WalkF", 2.08f) * scale, runAt = ClipSpeed("Run", 6f) * scale;
             // Runs above 40 percent of walk plus run speed; with the fallback clip speeds at scale
             // 1 that is 3.23 m/s.
-            string st2 = !walking ? "Idle" : (speed > (walkAt + runAt) * 0.4f ? "Run" : "WalkF");
+            string st2 = !locoMoving ? "Idle" : (speed > (walkAt + runAt) * 0.4f ? "Run" : "WalkF");
             if (!anim.IsPlaying(st2) || changed) Play(st2, 0.25f);
             // Playback speed follows the real speed, between 0.5 and 1.6 times for running and 0.5
             // and 1.8 for walking.
