@@ -1830,9 +1830,9 @@ namespace Kazuya
                 // Zero gravity for 0.2 s, renewed every physics step, so the body does not sag.
                 me.tumble.physGrabObject.OverrideZeroGravity(0.2f);
                 // The hold point is 0.4 m times scale below the right hand.
-                var target = handR.position - Vector3.up * 0.4f * scale;
+                var holdAt = handR.position - Vector3.up * 0.4f * scale;
                 // Speed toward it is 14 times the gap, at most 25 m/s: a 1 m gap gives 14 m/s.
-                rb.linearVelocity = Vector3.ClampMagnitude((target - rb.position) * 14f, 25f);
+                rb.linearVelocity = Vector3.ClampMagnitude((holdAt - rb.position) * 14f, 25f);
                 rb.angularVelocity = Vector3.Lerp(rb.angularVelocity, Vector3.zero, 0.2f);
             }
             finally { if (thrown && !stay) ReleaseThrow(me, slam); }
@@ -2308,7 +2308,7 @@ namespace Kazuya
             if (fx == null) return;
             bool aura = false;
             // Defaults to the right hand and switches to the left for the combo's last hit.
-            Transform stream = handR;
+            Transform fist = handR;
             // During the launcher the arcs last until 0.15 s after the active frame.
             if (state == State.Ewgf && MoveFor(State.Ewgf) is Move e)
                 aura = e.ClipTime(Elapsed) < e.active + 0.15f;
@@ -2322,10 +2322,10 @@ namespace Kazuya
                 // Right fist from 10 frames before the next-to-last hit to 9 after; left fist from
                 // 39 before the last hit to 9 after.
                 if (f >= a - 10 && f <= a + 9) aura = true;
-                else if (f >= b - 39 && f <= b + 9) { aura = true; stream = handL ? handL : handR; }
+                else if (f >= b - 39 && f <= b + 9) { aura = true; fist = handL ? handL : handR; }
             }
             // Called every frame, so the arcs switch off as soon as the window ends.
-            fx.EwgfArcs(stream, aura);
+            fx.EwgfArcs(fist, aura);
         }
 
         bool ComboElectric()
@@ -2681,12 +2681,12 @@ namespace Kazuya
             float walkAt = ClipSpeed("WalkF", 2.08f) * scale, runAt = ClipSpeed("Run", 6f) * scale;
             // Runs above 40 percent of walk plus run speed; with the fallback clip speeds at scale
             // 1 that is 3.23 m/s.
-            string st2 = !locoMoving ? "Idle" : (speed > (walkAt + runAt) * 0.4f ? "Run" : "WalkF");
-            if (!anim.IsPlaying(st2) || changed) Play(st2, 0.25f);
+            string loco = !locoMoving ? "Idle" : (speed > (walkAt + runAt) * 0.4f ? "Run" : "WalkF");
+            if (!anim.IsPlaying(loco) || changed) Play(loco, 0.25f);
             // Playback speed follows the real speed, between 0.5 and 1.6 times for running and 0.5
             // and 1.8 for walking.
-            if (st2 == "Run") anim[st2].speed = Mathf.Clamp(speed / Mathf.Max(0.1f, runAt), 0.5f, 1.6f);
-            else if (st2 == "WalkF") anim[st2].speed = Mathf.Clamp(speed / Mathf.Max(0.1f, walkAt), 0.5f, 1.8f);
+            if (loco == "Run") anim[loco].speed = Mathf.Clamp(speed / Mathf.Max(0.1f, runAt), 0.5f, 1.6f);
+            else if (loco == "WalkF") anim[loco].speed = Mathf.Clamp(speed / Mathf.Max(0.1f, walkAt), 0.5f, 1.8f);
         }
 
         void Play(string clip, float fade)
@@ -2718,12 +2718,12 @@ namespace Kazuya
             // Runs on every client, so the model stays on the floor whatever the network latency
             // of the body.
             if (model == null) return;
-            var po = model.parent;
+            var parent = model.parent;
             // Held or tipped over: the model just sits at home
             if ((enemy != null && enemy.Rigidbody != null && enemy.Rigidbody.physGrabObject != null && enemy.Rigidbody.physGrabObject.playerGrabbing.Count > 0)
-                || Vector3.Angle(po.up, Vector3.up) > 20f) { model.localPosition = modelHome; model.localRotation = Quaternion.identity; return; }
+                || Vector3.Angle(parent.up, Vector3.up) > 20f) { model.localPosition = modelHome; model.localRotation = Quaternion.identity; return; }
             // Casts 4 m down from 0.5 m above the parent to find the floor.
-            int n = Physics.RaycastNonAlloc(po.position + Vector3.up * 0.5f, Vector3.down,
+            int n = Physics.RaycastNonAlloc(parent.position + Vector3.up * 0.5f, Vector3.down,
                 floorHits, 4f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
             float top = float.NegativeInfinity;
             for (int i = 0; i < n; i++)
@@ -2734,10 +2734,10 @@ namespace Kazuya
                 if (c.GetComponentInParent<PhysGrabObject>() != null) continue;                 // loose objects are not floor
                 top = Mathf.Max(top, floorHits[i].point.y);
             }
-            var f = po.TransformPoint(modelHome);
+            var home = parent.TransformPoint(modelHome);
             // With no floor the model sits at home. Otherwise a floor more than 1.5 m from the
             // last one is taken at once, and smaller changes are eased in at 12 per second.
-            if (float.IsNegativeInfinity(top)) { model.position = f; return; }
+            if (float.IsNegativeInfinity(top)) { model.position = home; return; }
             // A new floor is taken at once; small changes are eased
             planted = float.IsNaN(planted) || Mathf.Abs(planted - top) > 1.5f ? top : Mathf.Lerp(planted, top, Time.deltaTime * 12f);
             float y = planted;
@@ -2745,15 +2745,15 @@ namespace Kazuya
             if (contacts != null && contacts.Length > 0 && state != State.Stun && state != State.Getup)
             {
                 // During knockdown and getup the model is put at the floor height directly.
-                float sole = float.MaxValue;
-                foreach (var t in contacts) if (t) sole = Mathf.Min(sole, t.position.y);
+                float lowest = float.MaxValue;
+                foreach (var t in contacts) if (t) lowest = Mathf.Min(lowest, t.position.y);
                 // Example: model at 0.2, lowest contact at 0.25, sole 0.05, floor 0: y becomes 0.2
                 // - (0.25 - 0.05 - 0) = 0.0.
-                if (sole < float.MaxValue) y = model.position.y - (sole - this.sole - planted);
+                if (lowest < float.MaxValue) y = model.position.y - (lowest - sole - planted);
                 // Eased at 15 per second so switching feet does not snap the model.
                 y = Mathf.Lerp(model.position.y, y, Time.deltaTime * 15f);
             }
-            model.position = new Vector3(f.x, y, f.z);
+            model.position = new Vector3(home.x, y, home.z);
         }
 
         [PunRPC]
