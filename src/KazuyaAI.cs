@@ -760,7 +760,7 @@ namespace Kazuya
         class Step
         {
             /// <summary>
-            /// S builds one of these from the rig, and the taunt setup then trims start and length
+            /// StepFor builds one of these from the rig, and the taunt setup then trims start and length
             /// or flips it to play backwards.
             /// </summary>
             public string clip;
@@ -868,7 +868,7 @@ namespace Kazuya
         Move ewgfMove;
         Move transformMove, beamMove;
 
-        Step S(string clip, float travelScale = 1f)
+        Step StepFor(string clip, float travelScale = 1f)
         {
             // A missing clip still gives a 0.5 s step with no travel, so the moves and timers keep
             // working without it.
@@ -922,29 +922,29 @@ namespace Kazuya
                 // With SpinningDemon its root travel is halved and the active frame is the first
                 // demon hit; DemonLogic handles the other two.
                 sweepMove = !HasDemon
-                    ? new Move { steps = new[] { S("HellSweep_m_k00") }, active = 0.26666668f, slow = windup }
-                    : new Move { steps = new[] { S("SpinningDemon", 0.5f) }, active = DemonHitTime(0), slow = windup };
-                var shoryu = S("CrouchDash_tsshoryu");
+                    ? new Move { steps = new[] { StepFor("HellSweep_m_k00") }, active = 0.26666668f, slow = windup }
+                    : new Move { steps = new[] { StepFor("SpinningDemon", 0.5f) }, active = DemonHitTime(0), slow = windup };
+                var shoryu = StepFor("CrouchDash_tsshoryu");
                 // The launcher plays the crouch dash clip and then the strike, with the hit 0.1833
                 // s into the second clip.
-                ewgfMove = new Move { steps = new[] { shoryu, S("EWGF_shoryu_S") },
+                ewgfMove = new Move { steps = new[] { shoryu, StepFor("EWGF_shoryu_S") },
                                       active = shoryu.length + 0.18333334f, slow = windup };
-                var leap = S("DevilTransform");
+                var leap = StepFor("DevilTransform");
                 // Active equals the whole clip, so the transform is all wind-up and HostLogic
                 // moves on to Beam when its Duration ends.
                 transformMove = new Move { steps = new[] { leap }, active = leap.length };
                 revertMove = rig.Clips.ContainsKey("DevilRevert")
-                    ? new Move { steps = new[] { S("DevilRevert") }, active = 0f } : null;
+                    ? new Move { steps = new[] { StepFor("DevilRevert") }, active = 0f } : null;
                 // The beam holds for the plugin's beam seconds while the clip crawls from
                 // BeamSweepFrom to BeamSweepTo.
-                beamMove = new Move { steps = new[] { S("DevilBeam00") },
+                beamMove = new Move { steps = new[] { StepFor("DevilBeam00") },
                     active = BeamSweepFrom, stretch = BeamSweepTo - BeamSweepFrom,
                     slow = windup,
                     hold = Plugin.BeamSeconds.Value };
                 tauntMoves = new Move[TauntClips.Length + 1];
                 for (int k = 0; k < TauntClips.Length; k++)
                 {
-                    var clip = S(TauntClips[k], 0f);
+                    var clip = StepFor(TauntClips[k], 0f);
                     // The start is cut into the clip's length so the step ends where the clip
                     // ends.
                     clip.start = Mathf.Min(TauntStarts[k], clip.length * 0.5f);
@@ -952,37 +952,37 @@ namespace Kazuya
                     tauntMoves[k] = new Move { steps = new[] { clip } };
                 }
                 // The turn: TauntStand again, backwards, with the still end held
-                var back = S("TauntStand", 0f);
+                var back = StepFor("TauntStand", 0f);
                 // The first stretch of TauntStand, at most 1.58 s, played backwards.
                 back.start = 0f; back.length = Mathf.Min(1.5833334f, back.length); back.reverse = true;
                 // Active sits at the very end, so the hold of 1 s freezes on clip time 0 before
                 // Duration ends.
                 tauntMoves[GiveUpTaunt] = new Move { steps = new[] { back }, active = back.length, hold = 1f };
                 // A short wind-up before the grab's active frame, slowed like the other attacks.
-                grabMove = new Move { steps = new[] { S("ThrowGrab") }, active = 0.2f, slow = windup };
-                throwMove = new Move { steps = new[] { S("ThrowR", 0f) } };
+                grabMove = new Move { steps = new[] { StepFor("ThrowGrab") }, active = 0.2f, slow = windup };
+                throwMove = new Move { steps = new[] { StepFor("ThrowR", 0f) } };
                 // With a Death clip the knockdown and death play back to back and then hold;
                 // without one, the knockdown holds from 0.82 s. HostLogic despawns him once the
                 // Duration has passed.
                 deathMove = rig.Clips.ContainsKey("Death")
-                    ? new Move { steps = new[] { S("Knockdown", 0f), S("Death", 0f) },
-                                 active = S("Knockdown", 0f).length + S("Death", 0f).length, hold = DeathHold }
-                    : new Move { steps = new[] { S("Knockdown", 0f) }, active = 0.82f, hold = DeathHold };
+                    ? new Move { steps = new[] { StepFor("Knockdown", 0f), StepFor("Death", 0f) },
+                                 active = StepFor("Knockdown", 0f).length + StepFor("Death", 0f).length, hold = DeathHold }
+                    : new Move { steps = new[] { StepFor("Knockdown", 0f) }, active = 0.82f, hold = DeathHold };
                 footMoves = new Move[FootClips.Length];
                 for (int k = 0; k < FootClips.Length; k++)
-                    footMoves[k] = new Move { steps = new[] { S(FootClips[k]) } };
+                    footMoves[k] = new Move { steps = new[] { StepFor(FootClips[k]) } };
                 // The crouch dash kind plays its two clips in the same order as the launcher's
                 // first step.
                 if (HasCrouchDash)
-                    footMoves[KindCrouchDash] = new Move { steps = new[] { S("CrouchDash_tsshoryu"), S("CrouchDash") } };
+                    footMoves[KindCrouchDash] = new Move { steps = new[] { StepFor("CrouchDash_tsshoryu"), StepFor("CrouchDash") } };
                 // The launcher alone: the hit comes 0.1833 s into the strike clip, for use when he
                 // is already crouch dashing.
-                ewgfNoDash = new Move { steps = new[] { S("EWGF_shoryu_S") },
+                ewgfNoDash = new Move { steps = new[] { StepFor("EWGF_shoryu_S") },
                                         active = 0.18333334f, slow = windup };
                 // Each combo's active frame is its first hit, and the plugin's combo travel
                 // setting scales its root motion.
                 for (int k = 0; k < ComboClips.Length; k++)
-                    comboMoves[k] = new Move { steps = new[] { S(ComboClips[k], Plugin.ComboTravel.Value) },
+                    comboMoves[k] = new Move { steps = new[] { StepFor(ComboClips[k], Plugin.ComboTravel.Value) },
                                                active = HitTime(k, 0), slow = windup };
             }
             switch (s) {
