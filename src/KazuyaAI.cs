@@ -760,8 +760,8 @@ namespace Kazuya
         class Step
         {
             /// <summary>
-            /// StepFor builds one of these from the rig, and the taunt setup then trims start and length
-            /// or flips it to play backwards.
+            /// StepFor builds one of these from the rig, and the taunt setup then trims start and
+            /// length or flips it to play backwards.
             /// </summary>
             public string clip;
             public float length;
